@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using ClassicChargeControllerProgrammer;
@@ -16,7 +17,7 @@ namespace ClassicChargeControllerProgrammer.Tests
     // Folders are left in place: a port that vanished would reach a watcher the window left armed.
     sealed class ProgramUnderTest : IDisposable
     {
-        public readonly string Work, Ports;
+        public readonly string Work, Ports, ImageFile;
         public ClassicProgrammerForm Form;
         private readonly StringWriter output = new StringWriter();
         private readonly TextWriter console = Console.Out;
@@ -27,6 +28,7 @@ namespace ClassicChargeControllerProgrammer.Tests
             string run = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "runs", Guid.NewGuid().ToString("N"));
             Work = Directory.CreateDirectory(Path.Combine(run, "work")).FullName;
             Ports = Directory.CreateDirectory(Path.Combine(run, "ports")).FullName;
+            ImageFile = Path.Combine(run, "image.bin");
             Environment.SetEnvironmentVariable("SERIAL_PORTS_DIR", Ports);
             Directory.SetCurrentDirectory(Work);
             Console.SetOut(TextWriter.Synchronized(output));
@@ -116,6 +118,53 @@ namespace ClassicChargeControllerProgrammer.Tests
             OnUi(() => { Form.Close(); return 0; });
             ui.Join(10000);
             Console.SetOut(console);
+        }
+    }
+
+    // The device stand-in (stubs/device.c), driven by its typed commands.
+    sealed class Device : IDisposable
+    {
+        private readonly Process process;
+        private readonly StringBuilder output = new StringBuilder();
+
+        public Device(ProgramUnderTest program, string port, string options = "")
+        {
+            process = new Process();
+            process.StartInfo = new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "classic-device"),
+                port + " -o " + program.ImageFile + " " + options)
+            {
+                UseShellExecute = false,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+            };
+            process.StartInfo.EnvironmentVariables["SERIAL_PORTS_DIR"] = program.Ports;
+            process.OutputDataReceived += (sender, e) => { lock (output) output.AppendLine(e.Data); };
+            process.Start();
+            process.BeginOutputReadLine();
+        }
+
+        public string Output
+        {
+            get { lock (output) return output.ToString(); }
+        }
+
+        public int Count(string line)
+        {
+            return Output.Split('\n').Count(l => l.StartsWith(line));
+        }
+
+        // Types on or off and waits until the device has done it.
+        public void Type(string command)
+        {
+            int done = Count(command);
+            process.StandardInput.WriteLine(command);
+            ProgramUnderTest.WaitUntil(() => Count(command) > done);
+        }
+
+        public void Dispose()
+        {
+            process.StandardInput.WriteLine("quit");
+            process.WaitForExit(5000);
         }
     }
 }
