@@ -280,9 +280,7 @@ namespace ClassicChargeControllerProgrammer
             }
             else
             {
-                // portName holds the last port enumerated, which can differ from the matched port
-                // if more ports follow it.
-                updateStatusLabelText(25, "Found Classic on " + portName + ". Please select device.");
+                updateStatusLabelText(25, "Found Classic on " + SerialThreadUpgrade[0] + ". Please select device.");
             }
         }
 
@@ -365,7 +363,7 @@ namespace ClassicChargeControllerProgrammer
                     Thread.Sleep(500);
 
                     // loop until entire array is sent (ends at or slightly above the array size due to the variability of frame size)
-                    for (i = 0; i < upgradeString.Length; i += framesize)
+                    for (i = 0; i < upgradeString.Length && !updateFailed; i += framesize)
                     {
                         // get packet size from first two bytes of the frame plus the 2 size bytes
                         framesize = ((upgradeString[i] << 8) | upgradeString[i + 1]) + 2;
@@ -414,8 +412,7 @@ namespace ClassicChargeControllerProgrammer
                                         Console.WriteLine("Maximum re-write attempts reached");
                                         updateFailed = true;
                                     }
-                                    // After the 15th failure updateFailed is set, but the loop
-                                    // goes on with the next frame.
+                                    // After the 15th failure updateFailed is set, which ends the loop.
                                     break;
                             }//end switch
                         }

@@ -75,6 +75,21 @@ namespace ClassicChargeControllerProgrammer.Tests
             }
         }
 
+        // 15 refusals in a row end the update: no later frame is sent.
+        [Fact]
+        public void FifteenRefusalsEndTheUpdate()
+        {
+            using (ProgramUnderTest program = new ProgramUnderTest())
+            using (Device device = new Device(program, "COM3", "-r 15"))
+            {
+                StartUpdate(program, device, "Classic_150V_Button", "Classic150.hex", ProgramUnderTest.Frames(3));
+                program.WaitForStatus("Select Device to Start Update");
+                Assert.Equal(15, device.Count("frame: "));
+                Assert.False(File.Exists(program.ImageFile));
+                Assert.Contains("Update Failed. Please try again.", program.Output);
+            }
+        }
+
         [Fact]
         public void DeviceSwitchedOffDuringTheUpdateFailsIt()
         {

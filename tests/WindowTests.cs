@@ -22,11 +22,13 @@ namespace ClassicChargeControllerProgrammer.Tests
             }
         }
 
+        // COM4, listed after the Classic's port, must not be named.
         [Fact]
         public void DetectionNamesThePortWhosePnpIdMatches()
         {
             using (ProgramUnderTest program = new ProgramUnderTest())
             {
+                program.Plug("COM4", @"ACPI\PNP0501\1");
                 program.Plug("COM3", ClassicId);
                 program.WaitForStatus(Found);
             }
