@@ -1,10 +1,10 @@
 /* Stand-in for the device on the serial line: a Classic charge controller or its MNGP remote.
-   Usage: classic-device COMn [-p pnp-id] [-o image-file] [-r frames-to-refuse]
+   Usage: classic-device COMn [-p pnp-id] [-o image-file] [-r frames-to-refuse] [-s frames-to-ignore]
    Typed commands on standard input: on (power on and plug in through a pseudo-terminal published
    in the ports folder), off (unplug), quit. While on, it takes the unlock string (uPlDcLSaLLfl,
    or uPlDRemfLAsH twice), then frames of two big-endian length bytes plus that many bytes. Each
    whole frame is answered with 0x11 and appended to the image file, or with 0x88 while frames
-   are still to be refused. */
+   are still to be refused; after those, frames still to be ignored get no answer and are dropped. */
 #define _GNU_SOURCE
 #include <fcntl.h>
 #include <limits.h>
@@ -22,7 +22,7 @@
 static char folder[PATH_MAX], port_folder[PATH_MAX], hidden_folder[PATH_MAX];
 static const char *pnp_id = "USB\\VID_0403&PID_6001\\DEADC0DE";
 static const char *image_file = "image.bin";
-static int refuse = 0;
+static int refuse = 0, ignore = 0;
 static int master = -1, slave = -1;
 
 static int mngp_unlocks;
@@ -112,6 +112,11 @@ static void frame_byte(unsigned char byte)
     if (refuse > 0) {
         refuse--;
         answer = 0x88;
+    } else if (ignore > 0) {
+        ignore--;
+        printf("frame: %zu bytes, no answer\n", received);
+        received = 0;
+        return;
     } else {
         image = fopen(image_file, "ab");
         fwrite(frame, 1, received, image);
@@ -129,18 +134,20 @@ int main(int argc, char **argv)
     char line[64];
     int option;
 
-    while ((option = getopt(argc, argv, "p:o:r:")) != -1) {
+    while ((option = getopt(argc, argv, "p:o:r:s:")) != -1) {
         if (option == 'p')
             pnp_id = optarg;
         else if (option == 'o')
             image_file = optarg;
         else if (option == 'r')
             refuse = atoi(optarg);
+        else if (option == 's')
+            ignore = atoi(optarg);
         else
             return 2;
     }
     if (optind != argc - 1) {
-        fprintf(stderr, "usage: %s COMn [-p pnp-id] [-o image-file] [-r frames-to-refuse]\n", argv[0]);
+        fprintf(stderr, "usage: %s COMn [-p pnp-id] [-o image-file] [-r frames-to-refuse] [-s frames-to-ignore]\n", argv[0]);
         return 2;
     }
     if (ports)

@@ -18,13 +18,19 @@ namespace System.Management
                 ?? System.IO.Path.Combine(System.IO.Path.GetTempPath(), "serial-ports");
         }
 
-        // Port folders in name order; hidden ones are still being built or taken away.
-        public static List<string> Ports(string folder)
+        // Port folders in name order, with DeviceID and PNPDeviceID; hidden ones are still being
+        // built or taken away.
+        public static List<ManagementObject> Ports(string folder)
         {
             if (!Directory.Exists(folder))
-                return new List<string>();
+                return new List<ManagementObject>();
             return Directory.GetDirectories(folder).Select(System.IO.Path.GetFileName)
-                .Where(name => !name.StartsWith(".")).OrderBy(name => name, StringComparer.Ordinal).ToList();
+                .Where(name => !name.StartsWith(".")).OrderBy(name => name, StringComparer.Ordinal)
+                .Select(port => new ManagementObject
+                {
+                    ["DeviceID"] = port,
+                    ["PNPDeviceID"] = File.ReadAllText(System.IO.Path.Combine(folder, port, "pnp_id")).Trim()
+                }).ToList();
         }
     }
 
@@ -43,6 +49,8 @@ namespace System.Management
 
     public class EventArrivedEventArgs : EventArgs
     {
+        // The event; its TargetInstance is the port that appeared or went away.
+        public ManagementBaseObject NewEvent { get; internal set; }
     }
 
     public delegate void EventArrivedEventHandler(object sender, EventArrivedEventArgs e);
@@ -68,7 +76,7 @@ namespace System.Management
             {
                 if (poller != null)
                     return;
-                HashSet<string> seen = new HashSet<string>(PortsFolder.Ports(folder));
+                List<ManagementObject> seen = PortsFolder.Ports(folder);
                 Thread thread = null;
                 thread = new Thread(() => Poll(thread, seen)) { IsBackground = true };
                 poller = thread;
@@ -89,27 +97,33 @@ namespace System.Management
                 return poller == thread;
         }
 
-        private void Poll(Thread self, HashSet<string> seen)
+        private void Poll(Thread self, List<ManagementObject> seen)
         {
             while (true)
             {
                 Thread.Sleep(query.seconds * 1000);
-                List<string> now = PortsFolder.Ports(folder);
-                IEnumerable<string> changed = query.creation ? now.Except(seen) : seen.Except(now);
-                foreach (string port in changed.ToList())
+                List<ManagementObject> now = PortsFolder.Ports(folder);
+                IEnumerable<ManagementObject> changed = query.creation ? Missing(now, seen) : Missing(seen, now);
+                foreach (ManagementObject port in changed.ToList())
                 {
                     if (!Running(self))
                         return;
-                    EventArrived?.Invoke(this, new EventArrivedEventArgs());
+                    EventArrived?.Invoke(this, new EventArrivedEventArgs { NewEvent = new ManagementBaseObject { ["TargetInstance"] = port } });
                 }
                 if (!Running(self))
                     return;
-                seen = new HashSet<string>(now);
+                seen = now;
             }
+        }
+
+        // The ports of one list whose names the other lacks.
+        private static IEnumerable<ManagementObject> Missing(List<ManagementObject> ports, List<ManagementObject> from)
+        {
+            return ports.Where(port => !from.Any(other => other["DeviceID"].Equals(port["DeviceID"])));
         }
     }
 
-    public class ManagementObject
+    public class ManagementBaseObject
     {
         private readonly Dictionary<string, object> properties = new Dictionary<string, object>();
 
@@ -118,6 +132,10 @@ namespace System.Management
             get { return properties[propertyName]; }
             internal set { properties[propertyName] = value; }
         }
+    }
+
+    public class ManagementObject : ManagementBaseObject
+    {
     }
 
     // Answers "SELECT * FROM Win32_SerialPort" with DeviceID and PNPDeviceID of each port.
@@ -129,12 +147,7 @@ namespace System.Management
 
         public ManagementObject[] Get()
         {
-            string folder = PortsFolder.Path();
-            return PortsFolder.Ports(folder).Select(port => new ManagementObject
-            {
-                ["DeviceID"] = port,
-                ["PNPDeviceID"] = File.ReadAllText(System.IO.Path.Combine(folder, port, "pnp_id")).Trim()
-            }).ToArray();
+            return PortsFolder.Ports(PortsFolder.Path()).ToArray();
         }
     }
 }
