@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -12,16 +13,20 @@ using Xunit;
 
 namespace ClassicChargeControllerProgrammer.Tests
 {
-    // The main window on a UI thread of its own, as Program.Main runs it, with its own working
-    // folder (Work) and ports folder (Ports), and the program's console output in Output.
+    // The main window run by Application.Run as Program.Main runs it, with its own working folder
+    // (Work) and ports folder (Ports), and the program's console output in Output. Every window
+    // runs on one UI thread, as in the program: Mono posts a worker's reports to the first one.
     // Folders are left in place: a port that vanished would reach a watcher the window left armed.
     sealed class ProgramUnderTest : IDisposable
     {
+        private static readonly BlockingCollection<Action> windows = new BlockingCollection<Action>();
+        private static readonly Thread ui = StartUi();
+
         public readonly string Work, Ports, ImageFile;
         public ClassicProgrammerForm Form;
         private readonly StringWriter output = new StringWriter();
         private readonly TextWriter console = Console.Out;
-        private readonly Thread ui;
+        private readonly ManualResetEvent closed = new ManualResetEvent(false);
 
         public ProgramUnderTest()
         {
@@ -34,15 +39,22 @@ namespace ClassicChargeControllerProgrammer.Tests
             Console.SetOut(TextWriter.Synchronized(output));
 
             ManualResetEvent shown = new ManualResetEvent(false);
-            ui = new Thread(() =>
+            windows.Add(() =>
             {
                 Form = new ClassicProgrammerForm();
                 Form.Shown += (sender, e) => shown.Set();
                 Application.Run(Form);
+                closed.Set();
             });
-            ui.SetApartmentState(ApartmentState.STA);
-            ui.Start();
             Assert.True(shown.WaitOne(30000), "the main window did not open");
+        }
+
+        private static Thread StartUi()
+        {
+            Thread thread = new Thread(() => { foreach (Action window in windows.GetConsumingEnumerable()) window(); }) { IsBackground = true };
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            return thread;
         }
 
         public string Output
@@ -116,7 +128,7 @@ namespace ClassicChargeControllerProgrammer.Tests
             });
             Thread.Sleep(1000);
             OnUi(() => { Form.Close(); return 0; });
-            ui.Join(10000);
+            closed.WaitOne(10000);
             Console.SetOut(console);
         }
     }
