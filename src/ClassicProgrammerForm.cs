@@ -248,8 +248,8 @@ namespace ClassicChargeControllerProgrammer
                     ManagementObjectSearcher managementObject = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_SerialPort");
                     foreach (ManagementObject obj in managementObject.Get())
                     {
-                        pnpID = obj["PNPDeviceID"].ToString();
-                        portName = obj["DeviceID"].ToString();
+                        pnpID = Convert.ToString(obj["PNPDeviceID"]);
+                        portName = Convert.ToString(obj["DeviceID"]);
                         Console.WriteLine("PNPDeviceID: " + pnpID);
                         Console.WriteLine("COM Port: " + portName);
 
@@ -298,11 +298,15 @@ namespace ClassicChargeControllerProgrammer
         {
             if (classicFound)
             {
+                // Only the Classic going away starts the update, and only once
+                if (backgroundWorker1.IsBusy || !Convert.ToString(((ManagementBaseObject)e.NewEvent["TargetInstance"])["PNPDeviceID"]).Contains("DEADC0DE"))
+                    return;
+
                 // Update label
                 Invoke(new updateClassicStatusLabel(() => updateStatusLabelText(90, "Turn on Classic to start Update")));
 
-                //Start Background Function
-                backgroundWorker1.RunWorkerAsync(SerialThreadUpgrade);
+                //Start Background Function on the UI thread, so its progress reports arrive there in order
+                Invoke(new updateDel(() => backgroundWorker1.RunWorkerAsync(SerialThreadUpgrade)));
 
                 delete_watcher.Stop();
             }
@@ -352,13 +356,15 @@ namespace ClassicChargeControllerProgrammer
                     {
                         // write unlock string
                         Console.WriteLine("Updating MNGP... Writing string: " + SerialThreadUpgrad[1] + "\n");
-                        ClassicUpgrade.write_update_device_string((string)SerialThreadUpgrad[1]);
+                        if (ClassicUpgrade.write_update_device_string((string)SerialThreadUpgrad[1]) != 1)
+                            updateFailed = true;
                         // pause between string sends
                         Thread.Sleep(500);
                     }
 
                     // Start Update
-                    ClassicUpgrade.write_update_device_string((string)SerialThreadUpgrad[1]);
+                    if (ClassicUpgrade.write_update_device_string((string)SerialThreadUpgrad[1]) != 1)
+                        updateFailed = true;
                     Console.WriteLine("Writing update string: " + SerialThreadUpgrad[1] + "\n");
                     Thread.Sleep(500);
 
@@ -390,10 +396,10 @@ namespace ClassicChargeControllerProgrammer
                                     counter = 0;
                                     Console.WriteLine("RECEIVED OK!");
                                     break;
-                                // Missed response/timeout
+                                // Missed response/timeout, retried as a failed packet
                                 case (0x00):
                                     Console.WriteLine("RECEIVE FAILED");
-                                    break;
+                                    goto default;
                                 // Packet failed CRC
                                 default:
                                     counter++;
@@ -433,18 +439,20 @@ namespace ClassicChargeControllerProgrammer
                     else
                     {
                         Console.WriteLine("Update Failed. Please try again.");
-                        // These run in order on the UI thread, so the label is red only until the
-                        // next Invoke turns it green again.
+                        // The label stays red until the next device is selected.
                         Invoke(new updateClassicStatusLabel(() => updateStatusLabel.ForeColor = Color.Red));
                         Invoke(new updateClassicStatusLabel(() => updateStatusLabelText(80, "Update Failed. Please try again.")));
-                        Invoke(new updateClassicStatusLabel(() => updateStatusLabel.ForeColor = Color.Green));
                         ClassicUpgrade.closeCom();
                     }
                 }
             }
-            catch (Exception error)
+            catch (Exception)
             {
-                error.ToString();
+                // The port was opened: close it, show the failure and hand the error to the completion handler
+                ClassicUpgrade.closeCom();
+                Invoke(new updateClassicStatusLabel(() => updateStatusLabel.ForeColor = Color.Red));
+                Invoke(new updateClassicStatusLabel(() => updateStatusLabelText(80, "Update Failed. Please try again.")));
+                throw;
             }
         }
 
@@ -460,8 +468,9 @@ namespace ClassicChargeControllerProgrammer
         {
             // The flag is cleared so the next run opens the progress dialog again.
             progressBar = false;
-            //Update label
-            Invoke(new updateClassicStatusLabel(() => updateStatusLabelText(90, "Select Device to Start Update")));
+            //Update label, unless a failure is shown in red
+            if (updateStatusLabel.ForeColor != Color.Red)
+                Invoke(new updateClassicStatusLabel(() => updateStatusLabelText(90, "Select Device to Start Update")));
 
             if (e.Error != null)
             {
@@ -495,6 +504,7 @@ namespace ClassicChargeControllerProgrammer
                 // Arms the unplug detection. The worker starts only when the controller then
                 // disappears from PnP.
                 delete_watcher.Start();
+                updateStatusLabel.ForeColor = Color.Green;
                 updateStatusLabelText(155, "Turn off Classic.");
             }
         }

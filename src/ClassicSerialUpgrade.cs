@@ -57,7 +57,10 @@ namespace ClassicChargeControllerProgrammer
         {
             try
             {
-                __writeUpdateString(write_string);
+                if (!__writeUpdateString(write_string))
+                {
+                    return -1;
+                }
             }
             catch (Exception e)
             {
