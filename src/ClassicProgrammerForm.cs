@@ -108,7 +108,7 @@ namespace ClassicChargeControllerProgrammer
         {
             // A zero handle means the process has no console yet, so one is allocated instead of
             // shown.
-            var handle = GetConsoleWindow(); ;
+            var handle = GetConsoleWindow();
 
             if (handle == IntPtr.Zero)
             {
@@ -155,17 +155,15 @@ namespace ClassicChargeControllerProgrammer
         private string[] findFile(string searchString,string notString)
         {
             string[] fileList;
-            string directorythingy;
 
             try
             {
-                directorythingy = Directory.GetCurrentDirectory();
-                fileList = returnCleanFileList(Directory.GetFiles(directorythingy, searchString, SearchOption.AllDirectories),notString);
+                fileList = returnCleanFileList(Directory.GetFiles(Directory.GetCurrentDirectory(), searchString, SearchOption.AllDirectories),notString);
             }
             catch (Exception dirError)
             {
                 MessageBox.Show(dirError.Message);
-                return (fileList = new string[] { " " });
+                return new string[] { " " };
             }
             return fileList;
         }
@@ -325,8 +323,7 @@ namespace ClassicChargeControllerProgrammer
 
             for (int i = 0; i < data.Length; i++)
             {
-                string thing = hexString.Substring(i * 2, 2);
-                data[i] = byte.Parse(thing, System.Globalization.NumberStyles.HexNumber);
+                data[i] = byte.Parse(hexString.Substring(i * 2, 2), System.Globalization.NumberStyles.HexNumber);
             }
             return data;
         }
@@ -383,7 +380,7 @@ namespace ClassicChargeControllerProgrammer
                         {
                             // Percent of bytes sent, counting this frame. For example i = 1000,
                             // framesize = 258 on a 2516-byte image gives 50.
-                            progressValue = (int)(((float)(framesize + i) / (float)upgradeString.Length) * 100);
+                            progressValue = (int)(((float)(framesize + i) / upgradeString.Length) * 100);
                             backgroundWorker1.ReportProgress(progressValue);
                             Console.WriteLine("\n" + progressValue + "%\n");
                             receivedByte = ClassicUpgrade.receive_byte();
