@@ -47,10 +47,10 @@ namespace ClassicChargeControllerProgrammer
         /// True once the progress dialog has been opened for this run. It stops ProgressChanged
         /// from opening the dialog again on every report.
         /// </summary>
-        private bool progressBar = false;
+        private bool progressDialogShown = false;
 
         private System.Windows.Forms.Label deviceSelectLabel;
-        private System.Windows.Forms.Button Classic_250KVS_Button;
+        private System.Windows.Forms.Button Classic_250VKS_Button;
         private System.Windows.Forms.Button MNGP_button;
         private System.Windows.Forms.Button Classic_150V_Button;
         private System.Windows.Forms.Button Classic_200V_Button;
@@ -243,8 +243,8 @@ namespace ClassicChargeControllerProgrammer
             {
                 try
                 {
-                    ManagementObjectSearcher managementObject = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_SerialPort");
-                    foreach (ManagementObject obj in managementObject.Get())
+                    ManagementObjectSearcher portSearcher = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_SerialPort");
+                    foreach (ManagementObject obj in portSearcher.Get())
                     {
                         pnpID = Convert.ToString(obj["PNPDeviceID"]);
                         portName = Convert.ToString(obj["DeviceID"]);
@@ -329,12 +329,12 @@ namespace ClassicChargeControllerProgrammer
         }
 
         // Function to update Classic Firmware
-        void updateFirmware(object[] SerialThreadUpgrad, BackgroundWorker worker, DoWorkEventArgs e)
+        void updateFirmware(object[] serialThreadUpgrade, BackgroundWorker worker, DoWorkEventArgs e)
         {
             // create class object
             ClassicSerialUpgrade ClassicUpgrade = new ClassicSerialUpgrade();
-            ClassicUpgrade.Port = (string)SerialThreadUpgrad[0];
-            byte[] upgradeString = SerialThreadUpgrad[2] as byte[];
+            ClassicUpgrade.Port = (string)serialThreadUpgrade[0];
+            byte[] upgradeImage = serialThreadUpgrade[2] as byte[];
             byte receivedByte = 0x00;
             byte counter = 0x00;
             int i;
@@ -349,38 +349,38 @@ namespace ClassicChargeControllerProgrammer
                 if (ClassicUpgrade.portOpened())
                 {
                     // check if MNGP is to be updated
-                    if (SerialThreadUpgrad[1].Equals("uPlDRemfLAsH"))
+                    if (serialThreadUpgrade[1].Equals("uPlDRemfLAsH"))
                     {
                         // write unlock string
-                        Console.WriteLine("Updating MNGP... Writing string: " + SerialThreadUpgrad[1] + "\n");
-                        if (ClassicUpgrade.write_update_device_string((string)SerialThreadUpgrad[1]) != 1)
+                        Console.WriteLine("Updating MNGP... Writing string: " + serialThreadUpgrade[1] + "\n");
+                        if (ClassicUpgrade.write_update_device_string((string)serialThreadUpgrade[1]) != 1)
                             updateFailed = true;
                         // pause between string sends
                         Thread.Sleep(500);
                     }
 
                     // Start Update
-                    if (ClassicUpgrade.write_update_device_string((string)SerialThreadUpgrad[1]) != 1)
+                    if (ClassicUpgrade.write_update_device_string((string)serialThreadUpgrade[1]) != 1)
                         updateFailed = true;
-                    Console.WriteLine("Writing update string: " + SerialThreadUpgrad[1] + "\n");
+                    Console.WriteLine("Writing update string: " + serialThreadUpgrade[1] + "\n");
                     Thread.Sleep(500);
 
                     // loop until entire array is sent (ends at or slightly above the array size due to the variability of frame size)
-                    for (i = 0; i < upgradeString.Length && !updateFailed; i += framesize)
+                    for (i = 0; i < upgradeImage.Length && !updateFailed; i += framesize)
                     {
                         // get packet size from first two bytes of the frame plus the 2 size bytes
-                        framesize = ((upgradeString[i] << 8) | upgradeString[i + 1]) + 2;
-                        Console.WriteLine("index: " + i + "/" + upgradeString.Length + " Framesize: " + framesize);
+                        framesize = ((upgradeImage[i] << 8) | upgradeImage[i + 1]) + 2;
+                        Console.WriteLine("index: " + i + "/" + upgradeImage.Length + " Framesize: " + framesize);
 
                         // wait before sending each packet
                         Thread.Sleep(2);
 
                         // try to write frame
-                        if (ClassicUpgrade.write_frame_to_device(upgradeString, i, framesize) == 1)
+                        if (ClassicUpgrade.write_frame_to_device(upgradeImage, i, framesize) == 1)
                         {
                             // Percent of bytes sent, counting this frame. For example i = 1000,
                             // framesize = 258 on a 2516-byte image gives 50.
-                            progressValue = (int)(((float)(framesize + i) / upgradeString.Length) * 100);
+                            progressValue = (int)(((float)(framesize + i) / upgradeImage.Length) * 100);
                             backgroundWorker1.ReportProgress(progressValue);
                             Console.WriteLine("\n" + progressValue + "%\n");
                             receivedByte = ClassicUpgrade.receive_byte();
@@ -464,7 +464,7 @@ namespace ClassicChargeControllerProgrammer
         private void backgroundWorker1_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             // The flag is cleared so the next run opens the progress dialog again.
-            progressBar = false;
+            progressDialogShown = false;
             //Update label, unless a failure is shown in red
             if (updateStatusLabel.ForeColor != Color.Red)
                 Invoke(new updateClassicStatusLabel(() => updateStatusLabelText(90, "Select Device to Start Update")));
@@ -509,7 +509,7 @@ namespace ClassicChargeControllerProgrammer
         // Event handler for Background Worker reporting progress
         private void backgroundWorker1_ProgressChanged(object sender, ProgressChangedEventArgs e)
         {
-            if (!progressBar)
+            if (!progressDialogShown)
             {   
                 // Display waiting for connect message when turning off Classic
                 if (e.ProgressPercentage == 0)
@@ -519,7 +519,7 @@ namespace ClassicChargeControllerProgrammer
                 // Display Connected and start Progress Bar
                 else
                 {
-                    progressBar = true;
+                    progressDialogShown = true;
                     Invoke(new updateClassicStatusLabel(() => updateStatusLabelText(130, "Connected. Updating...")));
                     // ShowDialog blocks this handler until the dialog closes, so the line below
                     // runs only after OK.
@@ -637,7 +637,7 @@ namespace ClassicChargeControllerProgrammer
             System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(ClassicProgrammerForm));
             this.backgroundWorker1 = new System.ComponentModel.BackgroundWorker();
             this.deviceSelectLabel = new System.Windows.Forms.Label();
-            this.Classic_250KVS_Button = new System.Windows.Forms.Button();
+            this.Classic_250VKS_Button = new System.Windows.Forms.Button();
             this.MNGP_button = new System.Windows.Forms.Button();
             this.Classic_150V_Button = new System.Windows.Forms.Button();
             this.Classic_200V_Button = new System.Windows.Forms.Button();
@@ -660,19 +660,19 @@ namespace ClassicChargeControllerProgrammer
             this.deviceSelectLabel.Size = new System.Drawing.Size(100, 23);
             this.deviceSelectLabel.TabIndex = 14;
             // 
-            // Classic_250KVS_Button
+            // Classic_250VKS_Button
             // 
-            this.Classic_250KVS_Button.FlatAppearance.BorderColor = System.Drawing.Color.Navy;
-            this.Classic_250KVS_Button.FlatStyle = System.Windows.Forms.FlatStyle.System;
-            this.Classic_250KVS_Button.Font = new System.Drawing.Font("Microsoft Sans Serif", 8.25F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
-            this.Classic_250KVS_Button.Location = new System.Drawing.Point(83, 95);
-            this.Classic_250KVS_Button.Name = "Classic_250KVS_Button";
-            this.Classic_250KVS_Button.Size = new System.Drawing.Size(135, 51);
-            this.Classic_250KVS_Button.TabIndex = 0;
-            this.Classic_250KVS_Button.TabStop = false;
-            this.Classic_250KVS_Button.Text = "Classic 250V KS";
-            this.Classic_250KVS_Button.UseVisualStyleBackColor = true;
-            this.Classic_250KVS_Button.Click += new System.EventHandler(this.Classic_250VKS_Button_Click);
+            this.Classic_250VKS_Button.FlatAppearance.BorderColor = System.Drawing.Color.Navy;
+            this.Classic_250VKS_Button.FlatStyle = System.Windows.Forms.FlatStyle.System;
+            this.Classic_250VKS_Button.Font = new System.Drawing.Font("Microsoft Sans Serif", 8.25F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
+            this.Classic_250VKS_Button.Location = new System.Drawing.Point(83, 95);
+            this.Classic_250VKS_Button.Name = "Classic_250VKS_Button";
+            this.Classic_250VKS_Button.Size = new System.Drawing.Size(135, 51);
+            this.Classic_250VKS_Button.TabIndex = 0;
+            this.Classic_250VKS_Button.TabStop = false;
+            this.Classic_250VKS_Button.Text = "Classic 250V KS";
+            this.Classic_250VKS_Button.UseVisualStyleBackColor = true;
+            this.Classic_250VKS_Button.Click += new System.EventHandler(this.Classic_250VKS_Button_Click);
             // 
             // MNGP_button
             // 
@@ -760,7 +760,7 @@ namespace ClassicChargeControllerProgrammer
             this.Controls.Add(this.label1);
             this.Controls.Add(this.MNGP_button);
             this.Controls.Add(this.Classic_250V_Button);
-            this.Controls.Add(this.Classic_250KVS_Button);
+            this.Controls.Add(this.Classic_250VKS_Button);
             this.Controls.Add(this.updateStatusLabel);
             this.Controls.Add(this.Classic_200V_Button);
             this.Controls.Add(this.Classic_150V_Button);

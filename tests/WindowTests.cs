@@ -72,7 +72,7 @@ namespace ClassicChargeControllerProgrammer.Tests
                 program.Firmware("Classic250_KS.hex", image, 0);
                 string selected = "";
                 foreach (var press in new[] { new[] { "Classic_150V_Button", "Classic150_new.hex" },
-                    new[] { "Classic_250V_Button", "Classic250_plain.hex" }, new[] { "Classic_250KVS_Button", "Classic250_KS.hex" } })
+                    new[] { "Classic_250V_Button", "Classic250_plain.hex" }, new[] { "Classic_250VKS_Button", "Classic250_KS.hex" } })
                 {
                     program.Press(press[0]);
                     selected = program.Output.Split('\n').Last(line => line.StartsWith("Selected file: ")).Trim();
